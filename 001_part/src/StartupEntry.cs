@@ -7,7 +7,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 /// <summary>
-/// Process entry point; the exit code is whatever Bootstrap.StartupMain returns.
+/// Process entry point; the exit code is whatever Uninstall.Main returns.
 /// </summary>
 internal static class StartupEntry
 {
@@ -18,6 +18,6 @@ internal static class StartupEntry
     [STAThread]
     static int Main(string[] args)
     {
-        return Bootstrap.StartupMain(args);
+        return Uninstall.Main(args);
     }
 }

@@ -274,7 +274,7 @@ class Uninstall
     }
     static string Root = Path.GetDirectoryName(Self);
     [STAThread]
-    static int Main(string[] args)
+    internal static int Main(string[] args)
     {
         // Root is replaced only for the two child modes, which receive the installation folder as
         // their third argument. Every other mode works on the folder holding this executable.
