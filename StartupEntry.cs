@@ -1,10 +1,4 @@
 using System;
-using System.IO.Compression;
-using System.IO.Pipes;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 /// <summary>
 /// Process entry point; the exit code is whatever Uninstall.Main returns.
