@@ -226,7 +226,7 @@ class Uninstall
         var t = Type.GetTypeFromProgID("WScript.Shell"); var shell = Activator.CreateInstance(t); object link = null;
         // A shortcut is deleted only if its target resolves to this installation's Mindyne.exe.
         // Shortcuts to other copies are kept.
-        try { link = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { file }); var target = Convert.ToString(link.GetType().InvokeMember("TargetPath", System.Reflection.BindingFlags.GetProperty, null, link, null)); if (!string.IsNullOrEmpty(target) && Same(target, Owned("Mindyne.exe"))) File.Delete(file); }
+        try { link = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { file }); var target = Convert.ToString(link.GetType().InvokeMember("TargetPath", BindingFlags.GetProperty, null, link, null)); if (!string.IsNullOrEmpty(target) && Same(target, Owned("Mindyne.exe"))) File.Delete(file); }
         finally { if (link != null) Marshal.FinalReleaseComObject(link); Marshal.FinalReleaseComObject(shell); }
     }
     static void DeleteFile(string file)
@@ -236,7 +236,7 @@ class Uninstall
         for (var attempt = 0; ; attempt++)
         {
             try { File.Delete(file); break; }
-            catch (IOException) { if (attempt >= 30) throw; System.Threading.Thread.Sleep(100); }
+            catch (IOException) { if (attempt >= 30) throw; Thread.Sleep(100); }
         }
     }
     static void Remove(Manifest m)
